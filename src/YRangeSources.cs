@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+
+
+namespace CyveDex.Controls
+{
+	/// <summary>
+	/// YRangeSources enumeration
+	/// </summary>
+	public enum YRangeSources {
+		Self,
+		Source,
+		LeftScale,
+		RightScale
+	}
+}
