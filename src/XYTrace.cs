@@ -125,7 +125,7 @@ namespace CyveDex.Controls
 
 				for (int i = 0; i < 8; ++i)
 				{
-					penBitmaps[i] = new Bitmap(typeof(XYGraph), "pen" + (i+1) + ".bmp");
+					penBitmaps[i] = new Bitmap(new Bitmap(typeof(XYGraph), "pen" + (i+1) + ".bmp"));
 					penBitmaps[i].MakeTransparent(Color.White);
 				}
 			}

@@ -18,7 +18,7 @@ namespace CyveDex.Controls.Tests
 		{
 			graph = new XYGraph();
 			graph.Size = new Size(101, 101);
-			graph.BackColor = Color.White;
+			graph.BackColor = Color.Black;
 			trace = new XYTrace(Color.Red);
 			trace.PenColor = Color.Blue;
 			trace.Fade = false;
@@ -56,22 +56,23 @@ namespace CyveDex.Controls.Tests
 			AssertPixel(Color.Red, 30, 10);
 			AssertPixel(Color.Blue, 50, 10);
 			AssertPixel(Color.Blue, 52, 12);
+			AssertPixel(Color.Black, 50, 12);
 
 			trace.PenVisible = false;
 			graph.UpdateGraph();
-			AssertPixel(Color.White, 52, 12);
+			AssertPixel(Color.Black, 52, 12);
 			AssertPixel(Color.Red, 30, 10);
 
 			trace.LineVisible = false;
 			graph.UpdateGraph();
-			AssertPixel(Color.White, 30, 10);
+			AssertPixel(Color.Black, 30, 10);
 
 			trace.LineVisible = true;
 			trace.PenVisible = true;
 			trace.Enabled = false;
 			graph.UpdateGraph();
-			AssertPixel(Color.White, 30, 10);
-			AssertPixel(Color.White, 52, 12);
+			AssertPixel(Color.Black, 30, 10);
+			AssertPixel(Color.Black, 52, 12);
 		}
 
 		[Theory]
@@ -105,16 +106,16 @@ namespace CyveDex.Controls.Tests
 
 			Plot(30d, 50d);
 			Plot(50d, 50d);
-			AssertPixel(Color.White, 30, 30);
+			AssertPixel(Color.Black, 30, 30);
 			AssertPixel(Color.Red, 40, 50);
 
 			Plot("not a number", 50d);
 			AssertPixel(Color.Red, 50, 50);
-			AssertPixel(Color.White, 52, 52);
+			AssertPixel(Color.Black, 52, 52);
 
 			Plot(50d, 90d);
 			Plot(70d, 90d);
-			AssertPixel(Color.White, 50, 70);
+			AssertPixel(Color.Black, 50, 70);
 			AssertPixel(Color.Red, 60, 90);
 			AssertPixel(Color.Blue, 72, 92);
 		}
@@ -132,7 +133,7 @@ namespace CyveDex.Controls.Tests
 			Thread.Sleep(100);
 			graph.UpdateGraph();
 
-			AssertPixel(Color.White, 30, 10);
+			AssertPixel(Color.Black, 30, 10);
 			AssertPixel(Color.Red, 50, 30);
 		}
 
@@ -147,8 +148,8 @@ namespace CyveDex.Controls.Tests
 			graph.UpdateGraph();
 
 			Color c = Pixel(30, 10);
-			Assert.InRange(c.G, 60, 200);
-			Assert.Equal(255, c.R);
+			Assert.InRange(c.R, 60, 230);
+			Assert.Equal(0, c.G);
 		}
 
 		[Fact]
@@ -193,13 +194,13 @@ namespace CyveDex.Controls.Tests
 
 			trace.ShowMarks = false;
 			graph.UpdateGraph();
-			AssertPixel(Color.White, 7, 13);
+			AssertPixel(Color.Black, 7, 13);
 
 			trace.ShowMarks = true;
 			Thread.Sleep(300);
 			Plot(50d, 50d);
 			Plot(50d, 90d);
-			AssertPixel(Color.White, 7, 13);
+			AssertPixel(Color.Black, 7, 13);
 		}
 
 		[Fact]
@@ -214,7 +215,7 @@ namespace CyveDex.Controls.Tests
 
 			AssertPixel(ControlPaint.Dark(Color.Red), 30, 10);
 			AssertPixel(Color.Red, 70, 50);
-			AssertPixel(Color.White, 50, 30);
+			AssertPixel(Color.Black, 50, 30);
 		}
 
 		[Fact]
