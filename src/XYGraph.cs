@@ -194,8 +194,6 @@ namespace CyveDex.Controls
 		{
 			if (buffer != null)
 				e.Graphics.DrawImage(buffer, 0, 0);
-			else
-				e.Graphics.Clear(BackColor);
 		}
 
 		protected override void Dispose(bool disposing)
