@@ -707,7 +707,7 @@ namespace CyveDex.Controls
 			currentPoint = CurrentPt;
 			nextPoint = NextPt;
 			oldestPoint = OldestPt;
-			points = (Point[])Pts.Clone();
+			points = new Point[Pts.Length];
 
 			currentSegment = 0;
 			oldestSegment = 0;
@@ -720,7 +720,10 @@ namespace CyveDex.Controls
 					i = 0;
 
 				if (Segments[i] != null)
+				{
+					Array.Copy(Pts, Segments[i].startPt, points, noOfPts, Segments[i].noOfPts);
 					noOfPts += Segments[i].noOfPts;
+				}
 
 				if (i == CurrentSeg)
 					break;
@@ -732,7 +735,7 @@ namespace CyveDex.Controls
 				segments[0] = new Segment(lineColor);
 
 			segments[0].noOfPts = noOfPts;
-			segments[0].startPt = oldestPoint;
+			segments[0].startPt = 0;
 			segments[0].startTime = Segments[OldestSeg].startTime;
 			segments[0].color = lineColor;
 			segments[0].erase = false;

@@ -216,6 +216,20 @@ namespace CyveDex.Controls.Tests
 			AssertPixel(ControlPaint.Dark(Color.Red), 30, 10);
 			AssertPixel(Color.Red, 70, 50);
 			AssertPixel(Color.Black, 50, 30);
+
+			// A copy taken after the point buffer has wrapped round
+			trace.PersistTime = 0;
+			trace.LineVisible = false;
+			for (int i = 0; i < 11000; i++)
+			{
+				if (i == 6000)
+					Thread.Sleep(1100);
+				Plot(i % 2 == 0 ? 10d : 50d, 70d);
+			}
+			trace.LineVisible = true;
+			graph.StoreTraces();
+			graph.UpdateGraph();
+			AssertPixel(ControlPaint.Dark(Color.Red), 30, 70);
 		}
 
 		[Fact]
