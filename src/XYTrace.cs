@@ -97,7 +97,7 @@ namespace CyveDex.Controls
 
 		private DisplayInfo lastInfo, currentInfo, nextInfo;
 
-		private Value krtXValue, krtYValue;
+		private Value convertedXValue, convertedYValue;
 
 		private bool penDisplayed;
 
@@ -157,8 +157,8 @@ namespace CyveDex.Controls
 			srcHdlr = new ValueChangedEventHandler(OnValueChanged);
 			propertyHdlr = new System.ComponentModel.PropertyChangedEventHandler(OnSourcePropertyChanged);
 
-			krtXValue = Values.Values.Zero;
-			krtYValue = Values.Values.Zero;
+			convertedXValue = Values.Values.Zero;
+			convertedYValue = Values.Values.Zero;
 
 			storage = false;
 			timePerSegment = MAX_SEGMENTS;
@@ -257,15 +257,15 @@ namespace CyveDex.Controls
 				if (xValue != value)
 				{
 					xValue = value;
-					Value krtValue = value as Values.Double;
-					if (krtValue == null && value is double)
-						krtValue = new Values.Double((double)value);
+					Value convertedValue = value as Values.Double;
+					if (convertedValue == null && value is double)
+						convertedValue = new Values.Double((double)value);
 
-					if (krtValue == null)
-						krtValue = Values.Values.TypeMismatch;
+					if (convertedValue == null)
+						convertedValue = Values.Values.TypeMismatch;
 
-					if (krtValue.CompareTo(krtXValue) != 0)
-						krtXValue =  krtValue;
+					if (convertedValue.CompareTo(convertedXValue) != 0)
+						convertedXValue = convertedValue;
 
 					OnPropertyChanged("XValue");
 				}
@@ -399,15 +399,15 @@ namespace CyveDex.Controls
 				if (yValue != value)
 				{
 					yValue = value;
-					Value krtValue = value as Values.Double;
-					if (krtValue == null && value is double)
-						krtValue = new Values.Double((double)value);
+					Value convertedValue = value as Values.Double;
+					if (convertedValue == null && value is double)
+						convertedValue = new Values.Double((double)value);
 
-					if (krtValue == null)
-						krtValue = Values.Values.TypeMismatch;
+					if (convertedValue == null)
+						convertedValue = Values.Values.TypeMismatch;
 
-					if (krtValue.CompareTo(krtYValue) != 0)
-						krtYValue =  krtValue;
+					if (convertedValue.CompareTo(convertedYValue) != 0)
+						convertedYValue = convertedValue;
 
 					OnPropertyChanged("YValue");
 				}
@@ -1015,12 +1015,12 @@ namespace CyveDex.Controls
 			{
 				double xRatio, yRatio;
 
-				if (krtXValue is Values.Double && krtYValue is Values.Double)
+				if (convertedXValue is Values.Double && convertedYValue is Values.Double)
 				{
 					double xMin, xRange, yMin, yRange;
 					GetRanges(Scales, out xMin, out xRange, out yMin, out yRange);
-					xRatio = (krtXValue.ToDouble() -xMin)/xRange;
-					yRatio = (krtYValue.ToDouble() - yMin)/yRange;
+					xRatio = (convertedXValue.ToDouble() -xMin)/xRange;
+					yRatio = (convertedYValue.ToDouble() - yMin)/yRange;
 				}
 				else
 				{
@@ -1092,8 +1092,8 @@ namespace CyveDex.Controls
 					ErasePens = true;
 				}
 
-				xData[currentPoint] = krtXValue.ToDouble();
-				yData[currentPoint] = krtYValue.ToDouble();
+				xData[currentPoint] = convertedXValue.ToDouble();
+				yData[currentPoint] = convertedYValue.ToDouble();
 				
 				if (enabled && persistTime > 0)
 				{	
