@@ -1123,12 +1123,12 @@ namespace CyveDex.Controls
 			switch (xRangeSource)
 			{
 				case XRangeSources.BottomScale:
-					XMin = Scales[3].Minimum;
-					XRange = Scales[3].Maximum - XMin;
+					XMin = Scales[(int)ScaleSides.Bottom].Minimum;
+					XRange = Scales[(int)ScaleSides.Bottom].Maximum - XMin;
 					break;
 				case XRangeSources.TopScale:
-					XMin = Scales[2].Minimum;
-					XRange = Scales[2].Maximum - XMin;
+					XMin = Scales[(int)ScaleSides.Top].Minimum;
+					XRange = Scales[(int)ScaleSides.Top].Maximum - XMin;
 					break;
 				case XRangeSources.Source:
 					if (xSourceChannel is INumericChannel)
@@ -1152,12 +1152,12 @@ namespace CyveDex.Controls
 			switch (yRangeSource)
 			{
 				case YRangeSources.LeftScale:
-					YMin = Scales[0].Minimum;
-					YRange = Scales[0].Maximum - YMin;
+					YMin = Scales[(int)ScaleSides.Left].Minimum;
+					YRange = Scales[(int)ScaleSides.Left].Maximum - YMin;
 					break;
 				case YRangeSources.RightScale:
-					YMin = Scales[1].Minimum;
-					YRange = Scales[1].Maximum - YMin;
+					YMin = Scales[(int)ScaleSides.Right].Minimum;
+					YRange = Scales[(int)ScaleSides.Right].Maximum - YMin;
 					break;
 				case YRangeSources.Source:
 					if (ySourceChannel is INumericChannel)
@@ -1198,7 +1198,7 @@ namespace CyveDex.Controls
 		{
 			if (segments[currentSegment].noOfPts > 1)
 			{
-				if (nextPoint >= 9999)
+				if (nextPoint >= MAX_POINTS - 1)
 					nextPoint = 0;
 
 
