@@ -102,7 +102,7 @@ namespace CyveDex.Controls
 		private bool penDisplayed;
 
 		private ValueChangedEventHandler srcHdlr;
-		private System.ComponentModel.PropertyChangedEventHandler propertyHdlr;
+		private PropertyChangedEventHandler propertyHdlr;
 
 		//Static members
 		private static Bitmap[] penBitmaps = null;
@@ -155,7 +155,7 @@ namespace CyveDex.Controls
 			markStyle = PenStyles.Cross;
 
 			srcHdlr = new ValueChangedEventHandler(OnValueChanged);
-			propertyHdlr = new System.ComponentModel.PropertyChangedEventHandler(OnSourcePropertyChanged);
+			propertyHdlr = new PropertyChangedEventHandler(OnSourcePropertyChanged);
 
 			convertedXValue = Values.Values.Zero;
 			convertedYValue = Values.Values.Zero;
@@ -742,7 +742,6 @@ namespace CyveDex.Controls
 
 			foreach (Mark m in Marks)
 			{
-				Mark mark = new Mark(m.style, m.color, m.time, m.position);
 				marks.Enqueue(m);
 			}
 		}
@@ -981,7 +980,7 @@ namespace CyveDex.Controls
 			ImageAttributes attr = new ImageAttributes();
 
 			ColorMap[] remapTable = new ColorMap[1];
-			Bitmap bmp = (Bitmap)penBitmaps[(int)Style];
+			Bitmap bmp = penBitmaps[(int)Style];
 
 			if (bmp != null)
 			{
@@ -1288,7 +1287,7 @@ namespace CyveDex.Controls
 				YValue = newValue as Values.Double;
 		}
 
-		private void OnSourcePropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+		private void OnSourcePropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
 			// We don't require anything from this
 		}
